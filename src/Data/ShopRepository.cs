@@ -91,7 +91,7 @@ ON CONFLICT(Id) DO UPDATE SET
             return result;
         }
 
-        public void UpdateSyncStatus(long shopId, string status, string error, DateTime? completedAt)
+        public void UpdateSyncStatus(long shopId, string status, string error = null, DateTime? completedAt = null)
         {
             using (var connection = _database.OpenConnection())
             using (var command = connection.CreateCommand())
