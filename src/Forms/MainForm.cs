@@ -1048,6 +1048,9 @@ namespace JALNENIA.Prohibited.Check.Forms
             rootLayout.Controls.Add(grpOperationLog, 0, 4);
             rootLayout.Controls.Add(statusStrip, 0, 5);
             rootLayout.Dock = DockStyle.Fill;
+            // Sized as the client area, so right-anchored children measure their distance from the
+            // edge they will really have: the clock and the clear-log button otherwise sit off-screen.
+            rootLayout.Size = new Size(1177, 900);
             rootLayout.RowCount = 6;
             rootLayout.RowStyles.Add(new RowStyle(SizeType.Absolute, 84));
             rootLayout.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
@@ -1167,7 +1170,7 @@ namespace JALNENIA.Prohibited.Check.Forms
 
             pnlOperationLogToolbar.Controls.Add(btnClearLog);
             pnlOperationLogToolbar.Dock = DockStyle.Top;
-            pnlOperationLogToolbar.Height = 36;
+            pnlOperationLogToolbar.Size = new Size(1165, 36);
 
             btnClearLog.Anchor = AnchorStyles.Top | AnchorStyles.Right;
             btnClearLog.Location = new Point(1062, 3);
