@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Diagnostics;
@@ -158,22 +159,42 @@ namespace JALNENIA.Prohibited.Check.Tests
     }
 
     /// <summary>
-    /// Runs a body on its own STA thread with a WinForms synchronization context, as the
-    /// program's UI thread has.
+    /// Runs bodies on one long-lived STA thread with a WinForms synchronization context, as the
+    /// program's UI thread has. Mono's context posts through a marshaling control bound to the
+    /// first thread that made one, so every UI test shares this thread.
     /// </summary>
     internal static class Ui
     {
+        private static readonly BlockingCollection<Action> Work = new BlockingCollection<Action>();
+        private static readonly Thread Thread = Start();
+
+        private static Thread Start()
+        {
+            var thread = new Thread(() =>
+            {
+                var context = new WindowsFormsSynchronizationContext();
+                foreach (var action in Work.GetConsumingEnumerable())
+                {
+                    SynchronizationContext.SetSynchronizationContext(context);
+                    action();
+                }
+            }) { IsBackground = true };
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            return thread;
+        }
+
         public static void Run(Action body)
         {
             Exception error = null;
-            var thread = new Thread(() =>
+            using (var done = new ManualResetEventSlim())
             {
-                SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-                try { body(); } catch (Exception ex) { error = ex; }
-            });
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.Start();
-            if (!thread.Join(TimeSpan.FromSeconds(90))) throw new TimeoutException("UI test did not finish.");
+                Work.Add(() =>
+                {
+                    try { body(); } catch (Exception ex) { error = ex; } finally { done.Set(); }
+                });
+                if (!done.Wait(TimeSpan.FromSeconds(90))) throw new TimeoutException("UI test did not finish.");
+            }
             if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
         }
 

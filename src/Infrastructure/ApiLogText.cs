@@ -27,7 +27,7 @@ namespace JALNENIA.Prohibited.Check.Infrastructure
         /// </summary>
         private static readonly Regex SecretPattern = new Regex(
             @"(?<name>Bearer)(?<sep>\s+)(?<value>[A-Za-z0-9\-._~+/=]{8,})"
-            + @"|(?<name>Api-Key|Client-Id|Authorization|X-JALNENIA-Secret|X-JALNENIA-Access-Token|X-Ozon-Client-Id|X-Ozon-Api-Key|api_key|apikey|token|secret|password)(?<sep>""?\s*[:=]\s*""?)(?<value>[^\s"",;&]+)",
+            + @"|(?<name>Api-Key|Client-Id|Authorization|X-JALNENIA-Secret|X-JALNENIA-Access-Token|X-Ozon-Client-Id|X-Ozon-Api-Key|api_key|apikey|token|secret|password)(?<sep>""?\s*[:=]\s*""?)(?<value>(?:Bearer\s+)?[^\s"",;&]+)",
             RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
         public static string GetOperationName(string path, string fallback)
