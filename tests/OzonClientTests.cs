@@ -3,6 +3,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using JALNENIA.Prohibited.Check.Api;
+using JALNENIA.Prohibited.Check.Infrastructure;
 using Xunit;
 
 namespace JALNENIA.Prohibited.Check.Tests
@@ -40,6 +41,32 @@ namespace JALNENIA.Prohibited.Check.Tests
                 Assert.False(error.CanRetry);
             }
             Assert.Equal(3, serverError.Requests.Count);
+        }
+
+        [Fact]
+        public async Task TheLimiterHoldsEachShopsQuotaTheGlobalQuotaAndTheMinimumInterval()
+        {
+            RequestRateLimitWaitInfo wait = null;
+            var perShop = new ShopRequestRateLimiter(2, 10, TimeSpan.FromSeconds(1));
+            await perShop.WaitAsync(1, CancellationToken.None, w => wait = w);
+            await perShop.WaitAsync(1, CancellationToken.None, w => wait = w);
+            Assert.Null(wait);
+            Assert.Equal(TimeSpan.Zero, await perShop.WaitAsync(2, CancellationToken.None, w => wait = w));
+            Assert.True(await perShop.WaitAsync(1, CancellationToken.None, w => wait = w) > TimeSpan.Zero);
+            Assert.True(wait.ShopLimitReached && !wait.GlobalLimitReached);
+
+            wait = null;
+            var global = new ShopRequestRateLimiter(5, 2, TimeSpan.FromSeconds(1));
+            await global.WaitAsync(1, CancellationToken.None, w => wait = w);
+            await global.WaitAsync(2, CancellationToken.None, w => wait = w);
+            Assert.True(await global.WaitAsync(3, CancellationToken.None, w => wait = w) > TimeSpan.Zero);
+            Assert.True(wait.GlobalLimitReached && !wait.ShopLimitReached);
+
+            var spacing = new ShopRequestRateLimiter(5, 5, TimeSpan.FromSeconds(1));
+            await spacing.WaitAsync(1, CancellationToken.None, null, TimeSpan.FromMilliseconds(300));
+            var spaced = await spacing.WaitAsync(1, CancellationToken.None, w => wait = w, TimeSpan.FromMilliseconds(300));
+            Assert.True(spaced > TimeSpan.FromMilliseconds(200), "waited " + spaced);
+            Assert.False(wait.ShopLimitReached || wait.GlobalLimitReached || wait.ShopCooldownActive);
         }
     }
 }
