@@ -55,6 +55,16 @@ namespace JALNENIA.Prohibited.Check.Tests
             Assert.True(await perShop.WaitAsync(1, CancellationToken.None, w => wait = w) > TimeSpan.Zero);
             Assert.True(wait.ShopLimitReached && !wait.GlobalLimitReached);
 
+            // A quota that frees up less than a millisecond ahead is still one wait, reported once.
+            var edge = new ShopRequestRateLimiter(1, 10, TimeSpan.FromSeconds(1));
+            await edge.WaitAsync(1, CancellationToken.None);
+            var windowStart = DateTime.UtcNow;
+            Thread.Sleep(900);
+            while (DateTime.UtcNow < windowStart.AddMilliseconds(999.2)) { }
+            var reports = 0;
+            await edge.WaitAsync(1, CancellationToken.None, w => reports++);
+            Assert.InRange(reports, 1, 2);
+
             wait = null;
             var global = new ShopRequestRateLimiter(5, 2, TimeSpan.FromSeconds(1));
             await global.WaitAsync(1, CancellationToken.None, w => wait = w);

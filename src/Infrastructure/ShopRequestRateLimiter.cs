@@ -78,7 +78,8 @@ namespace JALNENIA.Prohibited.Check.Infrastructure
                         _globalRequests.Enqueue(now);
                         return waited;
                     }
-                    wait.Delay = delay;
+                    // Task.Delay drops a part below one millisecond; rounding up keeps the loop from spinning.
+                    wait.Delay = TimeSpan.FromMilliseconds(Math.Ceiling(delay.TotalMilliseconds));
                 }
 
                 onWait?.Invoke(wait);
