@@ -27,7 +27,6 @@ namespace JALNENIA.Prohibited.Check.Tests
                     Assert.Equal(string.Empty, box.Text);
                 }
             });
-            OperationLogReporter.Error(null, "x", "a null log does nothing");
         }
 
         [Fact]

@@ -53,7 +53,9 @@ namespace JALNENIA.Prohibited.Check.Tests
             var settings = store.Load();
             Assert.NotNull(store.LoadWarning);
             Assert.True(settings.CheckDescription);
-            Assert.Null(new CheckSettingsStore(Path.Combine(TestFiles.NewDirectory(), "missing.json")).LoadWarning);
+            var missing = new CheckSettingsStore(Path.Combine(TestFiles.NewDirectory(), "missing.json"));
+            Assert.True(missing.Load().CheckDescription);
+            Assert.Null(missing.LoadWarning);
 
             var bounded = new CheckSettings { RequestIntervalSeconds = -5, ShopIntervalSeconds = 100000 }.CopyValidated();
             Assert.Equal(0, bounded.RequestIntervalSeconds);
