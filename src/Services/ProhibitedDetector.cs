@@ -13,7 +13,7 @@ namespace JALNENIA.Prohibited.Check.Services
     public sealed class ProhibitedDetector
     {
         /// <summary>
-        /// Ozon "禁止在平台销售" 错误的两种写法，与离线译文表中的原文一致。
+        /// Ozon "禁止在平台销售" 错误的两种写法，与离线译文表中的原文一致，已是 Normalize 后的形式。
         /// </summary>
         private static readonly string[] OzonProhibitedPhrases =
         {
@@ -82,7 +82,7 @@ namespace JALNENIA.Prohibited.Check.Services
             if (status.Length == 0) return null;
             foreach (string phrase in OzonProhibitedPhrases)
             {
-                if (status.Contains(Normalize(phrase)))
+                if (status.Contains(phrase))
                     return Blocked("OzonProhibitedError", "Ozon状态", phrase, "Ozon提示商品禁止在平台销售");
             }
             if (status.Contains("is_created=false"))
