@@ -43,6 +43,10 @@ namespace JALNENIA.Prohibited.Check.Tests
             Assert.Equal("找不到可用的店铺授权信息。", byShop[9304].Message);
             Assert.Equal(new long[] { 9302, 9303, 9304 }, repository.GetDetectableProducts().Select(t => t.ShopId).ToArray());
             Assert.Equal(new long[] { 93010 }, ozon.Server.Requests.Where(t => t.Path == "v1/product/archive" && t.Headers["Client-Id"] == "9301").SelectMany(t => t.Body["product_id"].Select(v => (long)v)).ToArray());
+
+            // A back-office timeout while loading a shop's credentials fails that shop's products; it is no stop.
+            var timedOut = new ProductActionService(repository, null, (shop, token) => throw new TaskCanceledException(), SyncTests.NoWaits);
+            Assert.False((await timedOut.ArchiveAsync(products.Where(t => t.ShopId == 9302), shops, CancellationToken.None)).Single().Success);
         }
 
         [Fact]

@@ -62,6 +62,12 @@ namespace JALNENIA.Prohibited.Check.Tests
             Assert.Equal(new[] { "v1/product/info/description" }, ozon.Server.Paths);
             Assert.Equal(4, progress.Last().BlockedProducts);
             Assert.Equal(5, progress.Last().CompletedProducts);
+
+            // A back-office timeout while loading a shop's credentials is no stop: that shop is checked with local data.
+            var offline = Seed(TestFiles.NewDatabase(), 9202, new ProductRecord { ProductId = 6, OfferId = "OF-6", Name = "Пистолет", CategoryId = 5 });
+            await new ProductDetectionService(offline, null, (shop, token) => throw new TaskCanceledException(), () => new CheckSettings { ShopIntervalSeconds = 0 })
+                .DetectAllAsync(Rules(), new[] { new ShopCredential { ShopId = 9202, ShopName = "店铺9202", Enabled = true } }, null, CancellationToken.None);
+            Assert.Equal(ProductCheckStatus.Blocked, offline.GetActiveProducts().Single().CheckStatus);
         }
 
         [Fact]

@@ -27,7 +27,7 @@ namespace JALNENIA.Prohibited.Check.Tests
         }
 
         [Fact]
-        public async Task OtherClientErrorsFailAtOnceAndServerErrorsAreTriedThreeTimes()
+        public async Task OtherClientErrorsFailAtOnceServerErrorsAndTimeoutsAreRetried()
         {
             var badRequest = new FakeServer(r => FakeResponse.Json(new { message = "bad" }, 400));
             using (var client = new OzonApiClient(SyncTests.Shop(9402), null, null, badRequest.Handler))
@@ -41,6 +41,13 @@ namespace JALNENIA.Prohibited.Check.Tests
                 Assert.False(error.CanRetry);
             }
             Assert.Equal(3, serverError.Requests.Count);
+
+            // HttpClient ends a request at its timeout as a cancelled task, while the caller's token is not cancelled.
+            int timedOutCalls = 0;
+            var timedOut = new FakeServer(r => timedOutCalls++ == 0 ? throw new TaskCanceledException() : FakeResponse.Json(new { result = true }));
+            using (var client = new OzonApiClient(SyncTests.Shop(9404), null, null, timedOut.Handler))
+                Assert.True((await client.ArchiveAsync(new[] { 1L }, CancellationToken.None)).Result);
+            Assert.Equal(2, timedOut.Requests.Count);
         }
 
         [Fact]

@@ -237,7 +237,9 @@ namespace JALNENIA.Prohibited.Check.Api
                 {
                     throw;
                 }
-                catch (OperationCanceledException)
+                // HttpClient's own timeout also ends in a cancelled task, but with the caller's token
+                // not cancelled; that falls through to the retry below.
+                catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
                 {
                     OperationLogReporter.Warning(_operationLog, "Ozon请求", operationName + "已取消。", _shopName);
                     throw;

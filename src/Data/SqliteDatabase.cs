@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using System.Data.SQLite;
+using System.Globalization;
 using System.IO;
 
 namespace JALNENIA.Prohibited.Check.Data
@@ -220,11 +221,12 @@ WHERE IFNULL(Description, '')<>'' AND DescriptionFetchedAt IS NULL;";
 
         /// <summary>
         /// The format keeps milliseconds and sorts lexically in time order, for example "2024-03-05
-        /// 14:07:09.120". The value is stored as given, without converting to UTC.
+        /// 14:07:09.120", whatever the current culture. The value is stored as given, without
+        /// converting to UTC.
         /// </summary>
         public static string ToDbTime(DateTime value)
         {
-            return value.ToString("yyyy-MM-dd HH:mm:ss.fff");
+            return value.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture);
         }
 
         public static DateTime? FromDbTime(object value)
@@ -232,8 +234,8 @@ WHERE IFNULL(Description, '')<>'' AND DescriptionFetchedAt IS NULL;";
             if (value == null || value == DBNull.Value) return null;
             DateTime parsed;
             // Text that cannot be parsed comes back as null rather than throwing. Parsing uses the
-            // current culture.
-            return DateTime.TryParse(Convert.ToString(value), out parsed) ? parsed : (DateTime?)null;
+            // invariant culture, as ToDbTime writes.
+            return DateTime.TryParse(Convert.ToString(value, CultureInfo.InvariantCulture), CultureInfo.InvariantCulture, DateTimeStyles.None, out parsed) ? parsed : (DateTime?)null;
         }
 
     }

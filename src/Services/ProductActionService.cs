@@ -179,7 +179,7 @@ namespace JALNENIA.Prohibited.Check.Services
                 if (string.IsNullOrWhiteSpace(shop.ClientId) || string.IsNullOrWhiteSpace(shop.OzonApiKey)) throw new InvalidOperationException("店铺Ozon授权信息不完整。");
                 return true;
             }
-            catch (OperationCanceledException) { throw; }
+            catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested) { throw; }
             catch (Exception ex) { foreach (var product in products) AddFailure(results, "获取授权", product, ex.Message); OperationLogReporter.Error(_operationLog, "店铺授权", $"获取授权失败：{ex.Message}", shop.ShopName); return false; }
         }
 
