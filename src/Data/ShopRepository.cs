@@ -108,7 +108,7 @@ UPDATE Shop SET
 WHERE Id=@Id;";
                 command.Parameters.AddWithValue("@Status", (object)status ?? DBNull.Value);
                 command.Parameters.AddWithValue("@Error", (object)error ?? DBNull.Value);
-                command.Parameters.AddWithValue("@CompletedAt", (object)(completedAt.HasValue ? SqliteDatabase.ToDbTime(completedAt.Value) : (object)DBNull.Value));
+                command.Parameters.AddWithValue("@CompletedAt", completedAt.HasValue ? (object)SqliteDatabase.ToDbTime(completedAt.Value) : DBNull.Value);
                 command.Parameters.AddWithValue("@Now", SqliteDatabase.ToDbTime(DateTime.Now));
                 command.Parameters.AddWithValue("@Id", shopId);
                 command.ExecuteNonQuery();

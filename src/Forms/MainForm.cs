@@ -597,7 +597,7 @@ namespace JALNENIA.Prohibited.Check.Forms
             percent.Margin = new Padding(4, 0, 0, 6);
             percent.TextAlign = ContentAlignment.MiddleRight;
             percent.Text = "0.00%";
-            (detail.Dock, current.Dock) = (DockStyle.Fill, DockStyle.Fill);
+            detail.Dock = current.Dock = DockStyle.Fill;
             detail.Margin = current.Margin = Padding.Empty;
             detail.AutoEllipsis = current.AutoEllipsis = true;
             current.TextAlign = ContentAlignment.TopRight;
@@ -617,7 +617,7 @@ namespace JALNENIA.Prohibited.Check.Forms
             // 0.00%. Example: Value 3 with total 8 gives 37.50%.
             decimal percent = total <= 0
                 ? 0
-                : (decimal)bar.Value * 100m / total;
+                : bar.Value * 100m / total;
             label.Text = percent.ToString("F2", CultureInfo.InvariantCulture) + "%";
         }
 

@@ -60,7 +60,7 @@ namespace JALNENIA.Prohibited.Check.Services
             var text = value ?? string.Empty;
             // Spreadsheet applications treat a leading =, +, -, or @ after leading whitespace as a formula.
             // Prefix only values that become formulas, while leaving normal product names unchanged.
-            string formulaCandidate = text.TrimStart(Array.Empty<char>());
+            string formulaCandidate = text.TrimStart();
             // The apostrophe is placed before the original text, so leading whitespace is kept
             // after it.
             if (formulaCandidate.Length > 0 && IsFormulaPrefix(formulaCandidate[0]))

@@ -169,13 +169,10 @@ namespace JALNENIA.Prohibited.Check.Services
                         Report(progress, Volatile.Read(ref counters.CompletedShops), totalShops, shop, currentTotal, currentCount, total, "同步中");
                         OperationLogReporter.Success(_operationLog, "商品同步", "第 " + pageNumber + " 页已保存 " + products.Count + " 个商品，本店累计 " + currentCount + "/" + (currentTotal.HasValue ? currentTotal.Value.ToString() : "待获取") + " 个。", shop.ShopName);
                         var nextCursor = page.Result.Last_Id;
-                        // Copy the total before testing it, so the break condition reads a plain
-                        // int rather than comparing against the lifted nullable.
-                        var currentTotalValue = currentTotal;
                         // A full count ends the shop without asking for another page. Total 250
                         // with pages of 100 stops after the third page with currentCount 300, so
                         // an overshoot also counts as done.
-                        if (currentTotalValue.HasValue && currentCount >= currentTotalValue.Value)
+                        if (currentTotal.HasValue && currentCount >= currentTotal.Value)
                             break;
                         // A blank or repeated cursor would loop forever or refetch pages, so the
                         // shop fails before CompleteShopSync and its earlier rows keep the old
