@@ -206,13 +206,13 @@ namespace JALNENIA.Prohibited.Check.Forms
             // current list; Shops is replaced on each fetch and may be shorter than a stale
             // request.
             if (e.RowIndex < 0 || e.RowIndex >= Shops.Count) return;
-            ShopCredential t = Shops[e.RowIndex];
+            ShopCredential shop = Shops[e.RowIndex];
             switch (e.ColumnIndex)
             {
-                case 0: e.Value = t.ShopId; break;
-                case 1: e.Value = t.ShopName; break;
-                case 2: e.Value = Mask(t.ClientId); break;
-                case 3: e.Value = t.Enabled ? "可用（凭据按需获取）" : "不可用"; break;
+                case 0: e.Value = shop.ShopId; break;
+                case 1: e.Value = shop.ShopName; break;
+                case 2: e.Value = Mask(shop.ClientId); break;
+                case 3: e.Value = shop.Enabled ? "可用（凭据按需获取）" : "不可用"; break;
             }
         }
 
