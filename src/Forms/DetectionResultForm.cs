@@ -333,7 +333,7 @@ namespace JALNENIA.Prohibited.Check.Forms
                 MessageBox.Show(this, "请先选择需要归档的商品。", "提示", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return;
             }
-            await ConfirmArchiveSelectionAsync(products, "确认将选中的 " + products.Count.ToString() + " 个商品提交到Ozon归档吗？");
+            await ConfirmArchiveSelectionAsync(products, "确认将选中的 " + products.Count + " 个商品提交到Ozon归档吗？");
         }
 
         private async void btnBatchDelete_Click(object sender, EventArgs e)
@@ -345,7 +345,7 @@ namespace JALNENIA.Prohibited.Check.Forms
                 MessageBox.Show(this, "请先选择需要删除的商品。", "提示", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return;
             }
-            string message = "永久删除受Ozon商品状态限制，并且操作不可恢复。\r\n\r\n确认尝试删除选中的 " + products.Count.ToString() + " 个商品吗？";
+            string message = "永久删除受Ozon商品状态限制，并且操作不可恢复。\r\n\r\n确认尝试删除选中的 " + products.Count + " 个商品吗？";
             if (MessageBox.Show(this, message, "永久删除确认", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes)
             {
                 return;
@@ -383,16 +383,16 @@ namespace JALNENIA.Prohibited.Check.Forms
                     return;
                 }
 
-                SetBusy(true, "正在导出当前筛选的 " + exportProducts.Count.ToString() + " 条数据...");
+                SetBusy(true, "正在导出当前筛选的 " + exportProducts.Count + " 条数据...");
                 try
                 {
                     int count = await Task.Run(() => CsvExportService.Export(dialog.FileName, exportProducts));
-                    lblResultSummary.Text = "导出完成，共 " + count.ToString() + " 条：" + dialog.FileName;
+                    lblResultSummary.Text = "导出完成，共 " + count + " 条：" + dialog.FileName;
                     // The confirmation dialog is skipped while the host is closing the window. The
                     // summary label is still updated.
                     if (!_closingForHost)
                     {
-                        MessageBox.Show(this, "已导出 " + count.ToString() + " 条当前筛选结果。\r\n\r\n" + dialog.FileName, "导出完成", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                        MessageBox.Show(this, "已导出 " + count + " 条当前筛选结果。\r\n\r\n" + dialog.FileName, "导出完成", MessageBoxButtons.OK, MessageBoxIcon.Information);
                     }
                 }
                 catch (Exception ex)
@@ -626,7 +626,7 @@ namespace JALNENIA.Prohibited.Check.Forms
             }
             await ConfirmArchiveSelectionAsync(
                 new List<ProductRecord> { product },
-                "确认归档商品 “" + product.Name + "” 吗？\r\n店铺：" + product.ShopName + "\r\nSKU：" + product.Sku.ToString());
+                "确认归档商品 “" + product.Name + "” 吗？\r\n店铺：" + product.ShopName + "\r\nSKU：" + product.Sku);
         }
 
         private async Task ConfirmArchiveSelectionAsync(List<ProductRecord> products, string message)
@@ -750,7 +750,7 @@ namespace JALNENIA.Prohibited.Check.Forms
             // At most eight failures are listed. For example, 12 results with 3 successes report
             // "failed 9" and show the first 8 messages.
             string firstFailures = string.Join("\r\n", results.Where(t => !t.Success).Take(8).Select(t => t.Product.OfferId + "：" + t.Message));
-            string message = action + "完成：成功 " + success.ToString() + "，失败 " + failed.ToString() + "。";
+            string message = action + "完成：成功 " + success + "，失败 " + failed + "。";
             if (failed > 0)
             {
                 message += "\r\n\r\n" + firstFailures;
@@ -850,7 +850,7 @@ namespace JALNENIA.Prohibited.Check.Forms
                     long id = t.Key;
                     // The first non-blank shop name in the group is used. If there is none, the
                     // label is built from the id, for example id 42 becomes "店铺 42".
-                    string name = t.Select(p => p.ShopName).FirstOrDefault(n => !string.IsNullOrWhiteSpace(n)) ?? ("店铺 " + t.Key.ToString());
+                    string name = t.Select(p => p.ShopName).FirstOrDefault(n => !string.IsNullOrWhiteSpace(n)) ?? ("店铺 " + t.Key);
                     return new ShopFilterItem(id, name);
                 })
                 .OrderBy(t => t.Name, StringComparer.CurrentCultureIgnoreCase)
@@ -1035,8 +1035,8 @@ namespace JALNENIA.Prohibited.Check.Forms
         private void UpdatePagingControls()
         {
             int totalPages = GetTotalPages();
-            lblPageInfo.Text = totalPages == 0 ? "第 0 / 0 页，共 0 条" : "第 " + _currentPage.ToString() + " / " + totalPages.ToString() + " 页，共 " + _filteredProducts.Count.ToString() + " 条";
-            lblSelectedCount.Text = "已选择 " + _selectedProductIds.Count.ToString() + " 条";
+            lblPageInfo.Text = totalPages == 0 ? "第 0 / 0 页，共 0 条" : "第 " + _currentPage + " / " + totalPages + " 页，共 " + _filteredProducts.Count + " 条";
+            lblSelectedCount.Text = "已选择 " + _selectedProductIds.Count + " 条";
             bool hasPages = !_busy && totalPages > 0;
             btnFirstPage.Enabled = hasPages && _currentPage > 1;
             btnPreviousPage.Enabled = hasPages && _currentPage > 1;
@@ -1143,7 +1143,7 @@ namespace JALNENIA.Prohibited.Check.Forms
 
         private void UpdateSummary()
         {
-            lblSelectedCount.Text = "已选择 " + _selectedProductIds.Count.ToString() + " 条";
+            lblSelectedCount.Text = "已选择 " + _selectedProductIds.Count + " 条";
             // Counts blocked records in the filtered list, not in all products.
             int blockedCount = _filteredProducts.Count(t => t.CheckStatus == ProductCheckStatus.Blocked);
             if (_products.Count == 0)
@@ -1152,11 +1152,11 @@ namespace JALNENIA.Prohibited.Check.Forms
             }
             else if (_filteredProducts.Count == 0)
             {
-                lblResultSummary.Text = "当前筛选无结果，请调整条件或点击重置（总数 " + _products.Count.ToString() + "）";
+                lblResultSummary.Text = "当前筛选无结果，请调整条件或点击重置（总数 " + _products.Count + "）";
             }
             else
             {
-                lblResultSummary.Text = "当前第 " + _currentPage.ToString() + " 页，本页 " + gridResults.Rows.Count.ToString() + " 条；筛选共 " + _filteredProducts.Count.ToString() + " / 总风险 " + _products.Count.ToString() + " 条，其中命中风险 " + blockedCount.ToString() + " 条，已选择 " + _selectedProductIds.Count.ToString() + " 条";
+                lblResultSummary.Text = "当前第 " + _currentPage + " 页，本页 " + gridResults.Rows.Count + " 条；筛选共 " + _filteredProducts.Count + " / 总风险 " + _products.Count + " 条，其中命中风险 " + blockedCount + " 条，已选择 " + _selectedProductIds.Count + " 条";
             }
         }
 
