@@ -93,7 +93,7 @@ namespace JALNENIA.Prohibited.Check.Api
             {
                 filter = new { visibility = "ALL" },
                 last_id = lastId ?? string.Empty,
-                limit = GlobalHardLimit
+                limit = 100
             };
             return PostAsync<OzonProductListResponse>("v3/product/list", request, cancellationToken);
         }
