@@ -545,9 +545,9 @@ namespace JALNENIA.Prohibited.Check.Forms
                     BuildShopMap());
                 // The closing form's unfinished work is recorded so shutdown and account switching
                 // can wait for it.
-                _resultForm.FormClosed += async (s, e2) =>
+                _resultForm.FormClosed += async (sender, e) =>
                 {
-                    DetectionResultForm closing = (DetectionResultForm)s;
+                    DetectionResultForm closing = (DetectionResultForm)sender;
                     Task pending = closing.WaitForPendingWorkAsync();
                     _pendingResultTasks.Add(pending);
                     // A newer result form may already be assigned, and it must not be cleared.
